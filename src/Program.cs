@@ -251,17 +251,17 @@ namespace 暗号化くん
             }
             // For a single file the log goes beside that file; for a folder it goes inside it.
             // Only the folder log adds the processed count.
-            if (File.Exists(Path) == true)
+            if (Mode2 == "1")
             {
                 Encoding encoding = System.Text.Encoding.GetEncoding("UTF-8");
-                System.IO.StreamWriter file = new System.IO.StreamWriter(System.IO.Path.GetDirectoryName(Path) + @"\results.txt", false, encoding);
+                System.IO.StreamWriter file = new System.IO.StreamWriter(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Path), "results.txt"), false, encoding);
                 file.WriteLine(Results);
                 file.Close();
             }
             else if (Directory.Exists(Path) == true)
             {
                 Encoding encoding = System.Text.Encoding.GetEncoding("UTF-8");
-                System.IO.StreamWriter file = new System.IO.StreamWriter(Path + @"\results.txt", false, encoding);
+                System.IO.StreamWriter file = new System.IO.StreamWriter(System.IO.Path.Combine(Path, "results.txt"), false, encoding);
                 file.WriteLine(Results + "\n" + count.ToString() + "個のファイルを処理しました。");
                 file.Close();
             }

@@ -54,6 +54,10 @@ namespace 暗号化くん.Tests
             Assert.False(File.Exists(path));
             Assert.DoesNotContain("plain text", File.ReadAllText(path + ".enc"));
             Assert.Contains("1個のファイルを暗号化しました。", output);
+            var log = File.ReadAllText(Path.Combine(dir, "results.txt"));
+            Assert.Contains("モード :暗号化", log);
+            Assert.Contains("パスワード :********", log);
+            Assert.All(Directory.GetFiles(dir), file => Assert.DoesNotContain(Password, File.ReadAllText(file)));
         }
 
         [Fact]
@@ -68,6 +72,7 @@ namespace 暗号化くん.Tests
             Assert.Equal(before, File.ReadAllBytes(path));
             Assert.False(File.Exists(path + ".enc"));
             Assert.Contains("1個のファイルを復号化しました。", output);
+            Assert.Contains("モード :復号化", File.ReadAllText(Path.Combine(dir, "results.txt")));
 
             // A file that lacks the given extension is left as it is.
             Run("2", "1", path, "*", ".enc", Password);
@@ -92,6 +97,10 @@ namespace 暗号化くん.Tests
             Assert.Equal(1000000, new FileInfo(Path.Combine(folder, "limit.txt")).Length);
             Assert.Equal("not matched", File.ReadAllText(Path.Combine(folder, "note.md")));
             Assert.Contains("2個のファイルを暗号化しました。", output);
+            var log = File.ReadAllText(Path.Combine(folder, "results.txt"));
+            Assert.Contains(Path.Combine(folder, "a.txt") + "\n", log);
+            Assert.Contains(Path.Combine(folder, "sub", "b.txt") + "\n", log);
+            Assert.Contains("2個のファイルを処理しました。", log);
         }
 
         [Fact]
