@@ -30,10 +30,10 @@ namespace 暗号化くん
             {
                 int readSize;
                 byte[] buff = new byte[1024 * 4];
-                // For an absolute FilePath, Combine returns FilePath unchanged, so the output is
-                // the input name plus ExtString, e.g. "a.txt" with ".enc" gives "a.txt.enc".
+                // The output is the input path plus ExtString, whether FilePath is absolute or
+                // relative, e.g. "a.txt" with ".enc" gives "a.txt.enc".
                 // FileDecrypt undoes this by dropping the last extension.
-                using (var outFile = new FileStream(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(FilePath), FilePath) + ExtString, FileMode.Create, FileAccess.Write))
+                using (var outFile = new FileStream(FilePath + ExtString, FileMode.Create, FileAccess.Write))
                 {
                     using (var aes = new AesManaged())
                     {

@@ -79,6 +79,7 @@ namespace 暗号化くん.Tests
             Assert.Equal(before, File.ReadAllBytes(path));
         }
 
+        // The folder is given by its name relative to the working directory.
         [Fact]
         public void EncryptFolder()
         {
@@ -88,7 +89,7 @@ namespace 暗号化くん.Tests
             Write("d/limit.txt", new string('x', 1000000));
             Write("d/note.md", "not matched");
 
-            var output = Run("1", "2", folder, "*.txt", ".enc", Password, "1", "1");
+            var output = Run("1", "2", "d", "*.txt", ".enc", Password, "1", "1");
 
             Assert.True(File.Exists(Path.Combine(folder, "a.txt.enc")));
             Assert.True(File.Exists(Path.Combine(folder, "sub", "b.txt.enc")));
@@ -98,9 +99,13 @@ namespace 暗号化くん.Tests
             Assert.Equal("not matched", File.ReadAllText(Path.Combine(folder, "note.md")));
             Assert.Contains("2個のファイルを暗号化しました。", output);
             var log = File.ReadAllText(Path.Combine(folder, "results.txt"));
-            Assert.Contains(Path.Combine(folder, "a.txt") + "\n", log);
-            Assert.Contains(Path.Combine(folder, "sub", "b.txt") + "\n", log);
+            Assert.Contains(Path.Combine("d", "a.txt") + "\n", log);
+            Assert.Contains(Path.Combine("d", "sub", "b.txt") + "\n", log);
             Assert.Contains("2個のファイルを処理しました。", log);
+
+            Run("2", "2", "d", "*", ".enc", Password, "1");
+            Assert.Equal("top", File.ReadAllText(Path.Combine(folder, "a.txt")));
+            Assert.Equal("nested", File.ReadAllText(Path.Combine(folder, "sub", "b.txt")));
         }
 
         [Fact]
