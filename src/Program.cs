@@ -175,7 +175,7 @@ namespace 暗号化くん
                     double filelimit = double.Parse(Console.ReadLine()) * 1000000;
                     if (Mode3 == "1")
                     {
-                        foreach (string value in Directory.EnumerateFiles(Path, Wildcard, System.IO.SearchOption.AllDirectories))
+                        foreach (string value in Directory.GetFiles(Path, Wildcard, System.IO.SearchOption.AllDirectories))
                         {
                             // The test is strictly less-than, so a file of exactly the limit is
                             // skipped. The limit applies only when encrypting.
@@ -192,7 +192,7 @@ namespace 暗号化くん
                     }
                     else if (Mode3 == "2")
                     {
-                        foreach (string value in Directory.EnumerateFiles(Path, Wildcard))
+                        foreach (string value in Directory.GetFiles(Path, Wildcard))
                         {
                             if (new System.IO.FileInfo(value).Length < filelimit)
                             {
@@ -210,7 +210,7 @@ namespace 暗号化くん
                 {
                     if (Mode3 == "1")
                     {
-                        foreach (string value in Directory.EnumerateFiles(Path, Wildcard, System.IO.SearchOption.AllDirectories))
+                        foreach (string value in Directory.GetFiles(Path, Wildcard, System.IO.SearchOption.AllDirectories))
                         {
                             Results += value + "\n";
                             count++;
@@ -222,7 +222,7 @@ namespace 暗号化くん
                     }
                     else if (Mode3 == "2")
                     {
-                        foreach (string value in Directory.EnumerateFiles(Path, Wildcard))
+                        foreach (string value in Directory.GetFiles(Path, Wildcard))
                         {
                             Results += value + "\n";
                             count++;

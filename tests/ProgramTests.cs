@@ -104,6 +104,15 @@ namespace 暗号化くん.Tests
             Run("2", "2", "d", "*", ".enc", Password, "1");
             Assert.Equal("top", File.ReadAllText(Path.Combine(folder, "a.txt")));
             Assert.Equal("nested", File.ReadAllText(Path.Combine(folder, "sub", "b.txt")));
+
+            // The files the run writes are not matched again, however many the folder holds.
+            for (var i = 0; i < 2000; i++)
+            {
+                Write($"many/{i}.txt", "x");
+            }
+            output = Run("1", "2", "many", "*", ".enc", Password, "2", "1");
+            Assert.Contains("2000個のファイルを暗号化しました。", output);
+            Assert.Empty(Directory.GetFiles(Path.Combine(dir, "many"), "*.enc.enc"));
         }
 
         [Fact]
