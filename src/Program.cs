@@ -90,9 +90,9 @@ namespace 暗号化くん
                         ErrorFileInfo.Attributes = FileAttributes.Normal;
                     }
                     ErrorFileInfo.Delete();
+                    return false;
                 }
-                // This returns true whether or not the delete succeeded, and callers ignore the
-                // result anyway.
+                // Callers count and log the file only when this returns true.
                 return true;
             }
             bool FileDecrypt(string FilePath, string Password)
@@ -179,13 +179,12 @@ namespace 暗号化くん
                         {
                             // The test is strictly less-than, so a file of exactly the limit is
                             // skipped. The limit applies only when encrypting.
-                            if (new System.IO.FileInfo(value).Length < filelimit)
+                            if (new System.IO.FileInfo(value).Length < filelimit && FileEncrypt(value, password))
                             {
                                 Results += value + "\n";
                                 count++;
                                 Console.Clear();
                                 Console.WriteLine(count);
-                                FileEncrypt(value, password);
                             }
                         }
                         Console.WriteLine(count.ToString() + "個のファイルを暗号化しました。");
@@ -194,13 +193,12 @@ namespace 暗号化くん
                     {
                         foreach (string value in Directory.GetFiles(Path, Wildcard))
                         {
-                            if (new System.IO.FileInfo(value).Length < filelimit)
+                            if (new System.IO.FileInfo(value).Length < filelimit && FileEncrypt(value, password))
                             {
                                 Results += value + "\n";
                                 count++;
                                 Console.Clear();
                                 Console.WriteLine(count);
-                                FileEncrypt(value, password);
                             }
                         }
                         Console.WriteLine(count.ToString() + "個のファイルを暗号化しました。");
@@ -238,8 +236,10 @@ namespace 暗号化くん
             {
                 if (Mode1 == "1")
                 {
-                    count++;
-                    FileEncrypt(Path, password);
+                    if (FileEncrypt(Path, password))
+                    {
+                        count++;
+                    }
                     Console.WriteLine(count.ToString() + "個のファイルを暗号化しました。");
                 }
                 else if (Mode1 == "2")
