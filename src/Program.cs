@@ -107,42 +107,56 @@ namespace 暗号化くん
                     return false;
                 }
                 // The output name drops only the last extension, so "a.txt.enc" is restored as
-                // "a.txt". An existing file with that name is overwritten.
-                using (var outFile = new FileStream(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(FilePath), System.IO.Path.GetFileNameWithoutExtension(FilePath)), System.IO.FileMode.Create, System.IO.FileAccess.Write))
+                // "a.txt". The data goes to a temporary file beside it first, which replaces an
+                // existing file with that name only after decryption finished without an exception.
+                string OutPath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(FilePath), System.IO.Path.GetFileNameWithoutExtension(FilePath));
+                string TempPath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(FilePath), System.IO.Path.GetRandomFileName());
+                try
                 {
-                    using (var inFile = new FileStream(FilePath, System.IO.FileMode.Open, System.IO.FileAccess.Read))
+                    using (var outFile = new FileStream(TempPath, System.IO.FileMode.Create, System.IO.FileAccess.Write))
                     {
-                        using (var aes = new AesManaged())
+                        using (var inFile = new FileStream(FilePath, System.IO.FileMode.Open, System.IO.FileAccess.Read))
                         {
-                            aes.BlockSize = 128;
-                            aes.KeySize = 128;
-                            aes.Mode = CipherMode.CBC;
-                            aes.Padding = PaddingMode.PKCS7;
-                            var salt = new byte[16];
-                            // The salt and IV must be read in the same order FileEncrypt wrote
-                            // them. The key derived from a wrong password fails only when the
-                            // padding is checked.
-                            inFile.Read(salt, 0, 16);
-                            var iv = new byte[16];
-                            inFile.Read(iv, 0, 16);
-                            aes.IV = iv;
-                            // The key derivation repeats FileEncrypt's parameters with the stored
-                            // salt, giving the same 16-byte key for the same password.
-                            var keyGen = new Rfc2898DeriveBytes(Password, salt);
-                            var key = keyGen.GetBytes(16);
-                            aes.Key = key;
-                            var decryptor = aes.CreateDecryptor(aes.Key, aes.IV);
-                            using (var cs = new CryptoStream(inFile, decryptor, CryptoStreamMode.Read))
-                            using (var deflateStream = new DeflateStream(cs, CompressionMode.Decompress))
+                            using (var aes = new AesManaged())
                             {
-                                while ((readSize = deflateStream.Read(buff, 0, 1024 * 4)) > 0)
+                                aes.BlockSize = 128;
+                                aes.KeySize = 128;
+                                aes.Mode = CipherMode.CBC;
+                                aes.Padding = PaddingMode.PKCS7;
+                                var salt = new byte[16];
+                                // The salt and IV must be read in the same order FileEncrypt wrote
+                                // them. The key derived from a wrong password fails only when the
+                                // padding is checked.
+                                inFile.Read(salt, 0, 16);
+                                var iv = new byte[16];
+                                inFile.Read(iv, 0, 16);
+                                aes.IV = iv;
+                                // The key derivation repeats FileEncrypt's parameters with the stored
+                                // salt, giving the same 16-byte key for the same password.
+                                var keyGen = new Rfc2898DeriveBytes(Password, salt);
+                                var key = keyGen.GetBytes(16);
+                                aes.Key = key;
+                                var decryptor = aes.CreateDecryptor(aes.Key, aes.IV);
+                                using (var cs = new CryptoStream(inFile, decryptor, CryptoStreamMode.Read))
+                                using (var deflateStream = new DeflateStream(cs, CompressionMode.Decompress))
                                 {
-                                    outFile.Write(buff, 0, readSize);
+                                    while ((readSize = deflateStream.Read(buff, 0, 1024 * 4)) > 0)
+                                    {
+                                        outFile.Write(buff, 0, readSize);
+                                    }
                                 }
                             }
                         }
                     }
                 }
+                // A wrong password or a damaged file leaves the encrypted file and any existing
+                // output as they were, and the run goes on with the next file.
+                catch (Exception)
+                {
+                    File.Delete(TempPath);
+                    return false;
+                }
+                File.Move(TempPath, OutPath, true);
                 // The encrypted file is removed only after decryption finished without an
                 // exception.
                 var oldFileInfo = new FileInfo(FilePath);
@@ -210,11 +224,13 @@ namespace 暗号化くん
                     {
                         foreach (string value in Directory.GetFiles(Path, Wildcard, System.IO.SearchOption.AllDirectories))
                         {
-                            Results += value + "\n";
-                            count++;
-                            Console.Clear();
-                            Console.WriteLine(count);
-                            FileDecrypt(value, password);
+                            if (FileDecrypt(value, password))
+                            {
+                                Results += value + "\n";
+                                count++;
+                                Console.Clear();
+                                Console.WriteLine(count);
+                            }
                         }
                         Console.WriteLine(count.ToString() + "個のファイルを復号化しました。");
                     }
@@ -222,11 +238,13 @@ namespace 暗号化くん
                     {
                         foreach (string value in Directory.GetFiles(Path, Wildcard))
                         {
-                            Results += value + "\n";
-                            count++;
-                            Console.Clear();
-                            Console.WriteLine(count);
-                            FileDecrypt(value, password);
+                            if (FileDecrypt(value, password))
+                            {
+                                Results += value + "\n";
+                                count++;
+                                Console.Clear();
+                                Console.WriteLine(count);
+                            }
                         }
                         Console.WriteLine(count.ToString() + "個のファイルを復号化しました。");
                     }
@@ -244,8 +262,10 @@ namespace 暗号化くん
                 }
                 else if (Mode1 == "2")
                 {
-                    count++;
-                    FileDecrypt(Path, password);
+                    if (FileDecrypt(Path, password))
+                    {
+                        count++;
+                    }
                     Console.WriteLine(count.ToString() + "個のファイルを復号化しました。");
                 }
             }

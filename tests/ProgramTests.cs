@@ -124,8 +124,15 @@ namespace 暗号化くん.Tests
             Write("d/sub/c.txt", "nested");
             Run("1", "2", folder, "*.txt", ".enc", Password, "1", "5");
             Write("d/note.md", "other");
+            Write("d/other.txt", "other password");
+            Run("1", "1", Path.Combine(folder, "other.txt"), "*", ".enc", "another");
 
-            Run("2", "2", folder, "*", ".enc", Password, "2");
+            var output = Run("2", "2", folder, "*", ".enc", Password, "2");
+
+            // Only the two files that decrypt are counted; the run goes on past the others.
+            Assert.Contains("2個のファイルを復号化しました。", output);
+            Assert.True(File.Exists(Path.Combine(folder, "other.txt.enc")));
+            Assert.False(File.Exists(Path.Combine(folder, "other.txt")));
 
             Assert.Equal("top a", File.ReadAllText(Path.Combine(folder, "a.txt")));
             Assert.Equal("top b", File.ReadAllText(Path.Combine(folder, "b.txt")));
@@ -136,17 +143,19 @@ namespace 暗号化くん.Tests
         }
 
         [Fact]
-        public void WrongPasswordStopsTheRunAndKeepsTheEncryptedFile()
+        public void WrongPasswordKeepsTheEncryptedFileAndAnExistingOutput()
         {
             var path = Write("a.txt", "plain text");
             Run("1", "1", path, "*", ".enc", Password);
             var encrypted = File.ReadAllBytes(path + ".enc");
+            Write("a.txt", "newer text");
 
             var output = Run("2", "1", path + ".enc", "*", ".enc", "wrong");
 
-            Assert.Contains("Unhandled exception", output);
-            Assert.DoesNotContain("個のファイルを復号化しました。", output);
+            Assert.Contains("0個のファイルを復号化しました。", output);
             Assert.Equal(encrypted, File.ReadAllBytes(path + ".enc"));
+            Assert.Equal("newer text", File.ReadAllText(path));
+            Assert.Equal(3, Directory.GetFiles(dir).Length);
         }
     }
 }
