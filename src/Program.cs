@@ -43,8 +43,7 @@ namespace 暗号化くん
                         // A random 16-byte salt is generated here. FileDecrypt must derive the key
                         // with the same Rfc2898DeriveBytes defaults, or the key will not match.
                         var keyGen = new Rfc2898DeriveBytes(Password, 16);
-                        var salt = new Byte[16];
-                        salt = keyGen.Salt;
+                        var salt = keyGen.Salt;
                         var key = keyGen.GetBytes(16);
                         aes.Key = key;
                         aes.GenerateIV();
